@@ -11,7 +11,7 @@ namespace CrmIntegration.Helpers
     /// <summary>
     /// EmailMarketingHelper
     /// </summary>
-    internal class EmailMarketingHelper
+    internal partial class EmailMarketingHelper
     {
         /// <summary>
         /// Gets the lead key for CRM Activity
@@ -84,51 +84,12 @@ namespace CrmIntegration.Helpers
         }
 
         /// <summary>
-        /// Gets the email key for CRM Activity
-        /// </summary>
-        /// <param name="emailid">emailid</param>
-        /// <param name="contactid">contactid</param>
-        internal static string GetEmailDWKey(string emailid, string contactid)
-        {
-            return $"EmailID:{emailid}.ContactID:{contactid}";
-        }
-
-        /// <summary>
         /// Gets the email activity subject for CRM Activity.
         /// </summary>
         /// <param name="date">date</param>
         internal static string GetEmailActivitySubject(DateTime date)
         {
             return $"{date.ToString("dd-MM-yyyy hh:mm")} : Email Marketing";
-        }
-
-        /// <summary>
-        /// Gets the email activity body for CRM Activity.
-        /// </summary>
-        /// <param name="emailInfo">emailInfo</param>
-        internal static string GetEmailActivityBody(EmailInfo emailInfo)
-        {
-            StringBuilder sb = new StringBuilder();
-
-            if (!string.IsNullOrEmpty(emailInfo.EmailSubject))
-            {
-                sb.AppendFormat("Subject: {0}{1}", emailInfo.EmailSubject, Environment.NewLine);
-            }
-            if (emailInfo.ClickedLinks.Count > 0)
-            {
-                sb.AppendFormat("Clicked links:{0}", Environment.NewLine);
-                foreach (var link in emailInfo.ClickedLinks)
-                {
-                    sb.AppendFormat("{0}{1}", link, Environment.NewLine);
-                }
-            }
-            string ret = sb.ToString();
-            // The body is cut to at most 2000 characters, and the cut can fall inside a link line.
-            if(ret.Length > 2000)
-            {
-                ret = ret.Substring(0, 2000);
-            }
-            return ret;
         }
 
         /// <summary>
@@ -148,24 +109,6 @@ namespace CrmIntegration.Helpers
                     }
                 }
             }
-            return ret;
-        }
-
-        /// <summary>
-        /// Returns id, state code, subject and description, or null for a null entity; a missing
-        /// statecode is reported as 0, and a missing subject or description as null.
-        /// </summary>
-        internal static Tuple<Guid, int, string, string> GetActivityInfo(Entity entity)
-        {
-            Tuple<Guid, int, string, string> ret = null;
-            if (entity != null)
-            {
-                ret = new Tuple<Guid, int, string, string>(entity.Id,
-                        entity.Contains("statecode") ? ((OptionSetValue)entity["statecode"]).Value : 0,
-                        entity.Contains("subject") && entity["subject"] != null ? entity["subject"].ToString() : null,
-                        entity.Contains("description") && entity["description"] != null ? entity["description"].ToString() : null);
-            }
-
             return ret;
         }
     }

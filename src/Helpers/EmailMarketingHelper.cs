@@ -13,7 +13,7 @@ using System.Web;
 
 namespace CrmIntegration.Helpers
 {
-    class EmailMarketingHelper
+    partial class EmailMarketingHelper
     {
         /// <summary>
         /// This key is stored in the CRM as dw_key and identifies one email sent to one recipient.
@@ -24,27 +24,6 @@ namespace CrmIntegration.Helpers
         {
             string externalKey = "EmailID_" + emailID + "_User_" + (!string.IsNullOrEmpty(externalUserID) ? externalUserID : "anonymous");
             return externalKey;
-        }
-
-        /// <summary>
-        /// Activities without a dw_key are ignored. A duplicate dw_key makes Add throw and ends the
-        /// export.
-        /// </summary>
-        public static Dictionary<string, Entity> GetActivitiesInfo(EntityCollection existingActivities)
-        {
-            Dictionary<string, Entity> result = new Dictionary<string, Entity>();
-            if (existingActivities != null && existingActivities.Entities != null)
-            {
-                foreach (Entity activity in existingActivities.Entities)
-                {
-                    string dwKey = activity.GetAttributeValue<string>("dw_key");
-                    if (!string.IsNullOrEmpty(dwKey))
-                    {
-                        result.Add(dwKey, activity);
-                    }
-                }
-            }
-            return result;
         }
 
         /// <summary>
