@@ -36,7 +36,7 @@ namespace Dynamicweb
 
     public class Mailing
     {
-        public string Subject { get; set; } = string.Empty;
+        public string Subject { get; } = string.Empty;
     }
 
     /// <summary>Files under the site root, found through the current HttpContext.</summary>

@@ -22,7 +22,7 @@ namespace Dynamicweb.DataIntegration.Integration
     /// </summary>
     public abstract class BatchIntegrationScheduledTaskAddin : ConfigurableAddIn
     {
-        public const string LogFolder = "/Files/System/Log/DataIntegration/";
+        internal const string LogFolder = "/Files/System/Log/DataIntegration/";
 
         public Logger Logger { get; private set; }
 
@@ -119,18 +119,7 @@ namespace Dynamicweb.DataIntegration.Integration.Notifications
     {
         public class JobFinishedIntegrationArgs : NotificationArgs
         {
-            public JobFinishedIntegrationArgs(bool succeeded, string logFile, Job job)
-            {
-                Succeeded = succeeded;
-                LogFile = logFile;
-                Job = job;
-            }
-
-            public bool Succeeded { get; }
-
-            public string LogFile { get; }
-
-            public Job Job { get; }
+            public JobFinishedIntegrationArgs(bool succeeded, string logFile, Job job) { }
         }
     }
 }

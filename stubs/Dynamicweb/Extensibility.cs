@@ -14,33 +14,25 @@ namespace Dynamicweb.Extensibility.AddIns
     [AttributeUsage(AttributeTargets.Class)]
     public class AddInNameAttribute : Attribute
     {
-        public AddInNameAttribute(string name) { Name = name; }
-
-        public string Name { get; }
+        public AddInNameAttribute(string name) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class AddInLabelAttribute : Attribute
     {
-        public AddInLabelAttribute(string label) { Label = label; }
-
-        public string Label { get; }
+        public AddInLabelAttribute(string label) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class AddInDescriptionAttribute : Attribute
     {
-        public AddInDescriptionAttribute(string description) { Description = description; }
-
-        public string Description { get; }
+        public AddInDescriptionAttribute(string description) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class AddInIgnoreAttribute : Attribute
     {
-        public AddInIgnoreAttribute(bool ignore) { Ignore = ignore; }
-
-        public bool Ignore { get; }
+        public AddInIgnoreAttribute(bool ignore) { }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
@@ -54,15 +46,7 @@ namespace Dynamicweb.Extensibility.AddIns
     [AttributeUsage(AttributeTargets.Property)]
     public class AddInParameterEditorAttribute : Attribute
     {
-        public AddInParameterEditorAttribute(Type editor, string parameters)
-        {
-            Editor = editor;
-            Parameters = parameters;
-        }
-
-        public Type Editor { get; }
-
-        public string Parameters { get; }
+        public AddInParameterEditorAttribute(Type editor, string parameters) { }
     }
 
     public static class AddInManager

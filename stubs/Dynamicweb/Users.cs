@@ -54,11 +54,11 @@ namespace Dynamicweb.Security.UserManagement
         public bool EmailAllowed { get; set; }
         public bool Active { get; set; }
 
-        public List<int> Groups { get; } = new List<int>();
+        internal List<int> Groups { get; } = new List<int>();
 
         public List<CustomFieldValue> CustomFieldValues { get; } = new List<CustomFieldValue>();
 
-        public static List<User> GetUsers() => Site.Load(Store, "users").Elements("user").Select(FromXml).ToList();
+        internal static List<User> GetUsers() => Site.Load(Store, "users").Elements("user").Select(FromXml).ToList();
 
         public static User GetUserByID(int id) => GetUsers().FirstOrDefault(u => u.ID == id);
 
