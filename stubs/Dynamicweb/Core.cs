@@ -53,7 +53,7 @@ namespace Dynamicweb
         public static void Save(XElement root, string path)
         {
             string file = MapPath(path);
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
             root.Save(file);
         }
     }

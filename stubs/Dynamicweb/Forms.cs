@@ -51,7 +51,7 @@ namespace Dynamicweb.Forms
                 ID = (int)x.Attribute("id"),
                 Name = (string)x.Attribute("name"),
                 SystemName = (string)x.Attribute("systemName"),
-                Fieldtype = Core.Converter.ToString((string)x.Attribute("type")) == "File" ? FieldType.File : FieldType.Text
+                Fieldtype = (string)x.Attribute("type") == "File" ? FieldType.File : FieldType.Text
             }).ToList()
         }).ToList();
 
