@@ -48,7 +48,7 @@ namespace CrmIntegration.NotificationSubscribers
                         hasUpdates = Helpers.Helper.UpdateField(contact, "fullname", userSavedArgs.Subject.Name) || hasUpdates;
                         hasUpdates = Helpers.Helper.UpdateField(contact, "firstname", userSavedArgs.Subject.FirstName) || hasUpdates;
                         hasUpdates = Helpers.Helper.UpdateField(contact, "lastname", userSavedArgs.Subject.LastName) || hasUpdates;
-                        hasUpdates = Helpers.Helper.UpdateField(contact, "jobtitle", userSavedArgs.Subject.Title) || hasUpdates;
+                        hasUpdates = Helpers.Helper.UpdateField(contact, "jobtitle", userSavedArgs.Subject.JobTitle) || hasUpdates;
                         hasUpdates = Helpers.Helper.UpdateField(contact, "emailaddress1", userSavedArgs.Subject.Email) || hasUpdates;
                         hasUpdates = Helpers.Helper.UpdateField(contact, "new_username", userSavedArgs.Subject.UserName) || hasUpdates;                       
                        

@@ -43,7 +43,6 @@ namespace Dynamicweb.Security.UserManagement
         public string Name { get; set; } = string.Empty;
         public string FirstName { get; set; } = string.Empty;
         public string LastName { get; set; } = string.Empty;
-        public string Title { get; set; } = string.Empty;
         public string JobTitle { get; set; } = string.Empty;
         public string Email { get; set; } = string.Empty;
         public string UserName { get; set; } = string.Empty;

@@ -56,11 +56,12 @@ namespace CrmIntegration.Tests
         [Fact]
         public void A_saved_user_updates_its_contact_and_sends_nothing_when_nothing_changed()
         {
-            string output = site.Run("save-user", "1", "FirstName=Anna", "Password=secret", "AccessUser_GDPRNewsletterConsent=True");
+            string output = site.Run("save-user", "1", "FirstName=Anna", "JobTitle=Head buyer", "Password=secret", "AccessUser_GDPRNewsletterConsent=True");
 
             Assert.Contains("Crm contact with id='c1000000-0000-0000-0000-000000000001' was updated", output);
             Entity ann = site.Contact(TestSite.Ann);
             Assert.Equal("Anna", ann["firstname"]);
+            Assert.Equal("Head buyer", ann["jobtitle"]);
             Assert.Equal("secret", ann["new_password"]);
             Assert.True((bool)ann["new_gdprdwnewsletterconsent"]);
             Assert.False((bool)ann["donotbulkemail"]);
