@@ -155,10 +155,11 @@ namespace CrmIntegration
                     {
                         string errors = string.Empty;
 
-                        // This reuses the same variable, so once the import runs, the finally
-                        // block reads and attaches the import log instead of the export log.
-                        logFileForMarketingExport = HttpContext.Current.Server.MapPath("/Files/System/Log/DataIntegration/" + UsersImportActivity.Replace(";", "--") + DateTime.Now.ToString("yyyyMMdd-HHmmssFFFFFFF") + ".log");
-                        var result = ImportUsers(contacts, logFileForMarketingExport, out errors);
+                        // The finally block reads and attaches the import log in place of the
+                        // export log only when the export has not failed.
+                        var logFileForUsersImport = HttpContext.Current.Server.MapPath("/Files/System/Log/DataIntegration/" + UsersImportActivity.Replace(";", "--") + DateTime.Now.ToString("yyyyMMdd-HHmmssFFFFFFF") + ".log");
+                        if (res) logFileForMarketingExport = logFileForUsersImport;
+                        var result = ImportUsers(contacts, logFileForUsersImport, out errors);
                         // A failure from the export is kept; the import result can only turn a
                         // true res into false, never reset it to true.
                         res = res ? result : res;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
 using Microsoft.Xrm.Sdk.Query;
@@ -37,7 +38,7 @@ namespace CrmIntegration
                     return entity[attributeName].ToString();
 
                 if (entity[attributeName] is DateTime)
-                    return ((DateTime)entity[attributeName]).ToString("yyyy-MM-dd HH:mm:ss");
+                    return ((DateTime)entity[attributeName]).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
                 // Any other type prefers the service's formatted value and falls back to the raw
                 // ToString.
@@ -59,7 +60,7 @@ namespace CrmIntegration
                 {
                     var reference = entity[attributeName] as EntityReference;
                     if (reference != null)
-                        return reference.Name.ToString();
+                        return reference.Name;
                     return null;
                 }
 

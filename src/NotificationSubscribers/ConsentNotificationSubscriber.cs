@@ -72,10 +72,10 @@ namespace CrmIntegration.NotificationSubscribers
                                 if (contact != null)
                                 {
                                     var hasUpdates = UpdateGdprdwnewsletterconsent(status, contact);
-                                    if (!string.IsNullOrEmpty(addIn.SubjectDownloadId) && !string.IsNullOrEmpty(Context.Current.Request[addIn.SubjectDownloadId]))                                                                                                            
+                                    if (!string.IsNullOrEmpty(addIn.SubjectDownloadId) && !string.IsNullOrEmpty(Context.Current?.Request?[addIn.SubjectDownloadId]))                                                                                                            
                                         hasUpdates = Helpers.Helper.UpdateField(contact, "new_dwsubjectdownload", Context.Current.Request[addIn.SubjectDownloadId]) || hasUpdates;
 
-                                    if (!string.IsNullOrEmpty(addIn.DownloadTimestampId) && !string.IsNullOrEmpty(Context.Current.Request[addIn.DownloadTimestampId]))
+                                    if (!string.IsNullOrEmpty(addIn.DownloadTimestampId) && !string.IsNullOrEmpty(Context.Current?.Request?[addIn.DownloadTimestampId]) && Converter.ToDateTime(Context.Current.Request[addIn.DownloadTimestampId]) != DateTime.MinValue)
                                         hasUpdates = Helpers.Helper.UpdateField(contact, "new_downloadtimestamp", (DateTime?)Converter.ToDateTime(Context.Current.Request[addIn.DownloadTimestampId])) || hasUpdates;
 
                                     if (hasUpdates)
@@ -132,12 +132,12 @@ namespace CrmIntegration.NotificationSubscribers
                 }                
             }
 
-            if (!string.IsNullOrEmpty(addIn.SubjectDownloadId) && !string.IsNullOrEmpty(Context.Current.Request[addIn.SubjectDownloadId]))
+            if (!string.IsNullOrEmpty(addIn.SubjectDownloadId) && !string.IsNullOrEmpty(Context.Current?.Request?[addIn.SubjectDownloadId]))
             {
                 CrmConnector.AddOrUpdateAttribute(contact, "new_dwsubjectdownload", Context.Current.Request[addIn.SubjectDownloadId]);
             }
 
-            if (!string.IsNullOrEmpty(addIn.DownloadTimestampId) && !string.IsNullOrEmpty(Context.Current.Request[addIn.DownloadTimestampId]))
+            if (!string.IsNullOrEmpty(addIn.DownloadTimestampId) && !string.IsNullOrEmpty(Context.Current?.Request?[addIn.DownloadTimestampId]))
             {
                 var timestampValue = Converter.ToDateTime(Context.Current.Request[addIn.DownloadTimestampId]);
                 if (timestampValue != DateTime.MinValue)

@@ -12,6 +12,7 @@ using Microsoft.Xrm.Sdk.Query;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 
 namespace CrmIntegration.NotificationSubscribers
 {
@@ -66,7 +67,7 @@ namespace CrmIntegration.NotificationSubscribers
                                 if (!string.IsNullOrEmpty(error))
                                 {
                                     onBeforeContentArgs.StopExecution = true;
-                                    error = "User is not created <br /> Error information:<br />" + error;
+                                    error = "User is not created <br /> Error information:<br />" + WebUtility.HtmlEncode(error);
                                     onBeforeContentArgs.Output = error;
                                 }
                             }

@@ -127,7 +127,7 @@ namespace CrmIntegration.NotificationSubscribers
                     return false;
                 }
 
-                if (!contact.Contains(attributeName) || !string.Equals(contact[attributeName].ToString(), newPassword, StringComparison.OrdinalIgnoreCase))
+                if (!contact.Contains(attributeName) || !string.Equals(contact[attributeName].ToString(), newPassword, StringComparison.Ordinal))
                 {
                     CrmConnector.AddOrUpdateAttribute(contact, attributeName, newPassword);
                     return true;

@@ -25,7 +25,7 @@ namespace CrmIntegration.Tests
                 ["lastname"] = "Lee",
                 ["parentcustomerid"] = new EntityReference("account", AccountId)
             };
-            var bob = new Entity("contact") { ["donotbulkemail"] = false, ["lastname"] = "Stone" };
+            var bob = new Entity("contact") { ["donotbulkemail"] = false, ["ownerid"] = new EntityReference("systemuser", Guid.NewGuid()), ["lastname"] = "Stone" };
             var cid = new Entity("contact") { ["fullname"] = "Cid Moss", ["firstname"] = "Cid" };
 
             var xml = XmlFormatter.GetImportXml(new EntityCollection(new List<Entity> { ann, bob, cid }), "3", new List<string> { "donotbulkemail", "ownerid" },

@@ -70,8 +70,8 @@ namespace CrmIntegration.Tests
             string output = site.Run("run-task");
 
             Assert.Contains("Result: False", output);
-            Assert.Contains("Mail (Error): ", output);
-            Assert.Contains("Content of ImportCrmContacts", output);
+            Assert.Matches(@"Mail \(Error\): .*Could not find file", output);
+            Assert.Contains("Content of ExportEmailsToCrm", output);
             Assert.Contains("Missing.xml", output);
             Assert.Empty(Activities);
         }

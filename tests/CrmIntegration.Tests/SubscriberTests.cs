@@ -89,10 +89,11 @@ namespace CrmIntegration.Tests
         {
             Assert.Contains("Desired password and Confirm desired password must match", Submit("Confirmdesiredpassword=other"));
             Assert.Contains("Email can not be empty", Submit("Email="));
-            Assert.Contains("User with 'ann@acme.example' email already exists", Submit("Email=ann@acme.example"));
+            Assert.Contains("User with &#39;ann@acme.example&#39; email already exists", Submit("Email=ann@acme.example"));
             Assert.Contains("User with the user name bob already exists", Submit("Desiredusername=bob"));
-            CrmConnector.Update(new Entity("contact", TestSite.Ann) { ["new_username"] = "ann.lee" }, site.Url, site.Credentials);
+            CrmConnector.Update(new Entity("contact", TestSite.Ann) { ["new_username"] = "<b>ann" }, site.Url, site.Credentials);
             Assert.Contains("User with the user name ann already exists in Dynamicweb", Submit("Desiredusername=ann"));
+            Assert.Contains("Error information:<br />User with the user name &lt;b&gt;ann already exists", Submit("Desiredusername=<b>ann"));
             site.Edit(Users, "CustomerNumber=\"a1000000-0000-0000-0000-000000000001\"", "CustomerNumber=\"10001\"");
             Assert.Contains("has invalid customer number: 10001", Submit());
             site.Edit(Users, "current=\"1\"", "current=\"0\"");
