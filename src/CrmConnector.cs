@@ -39,20 +39,20 @@ namespace CrmIntegration
             // The caller's column list is also what XmlFormatter.GetImportXml iterates to build
             // import columns, so both should receive the same list.
             var attribs = new ColumnSet(columns.ToArray());
-            var c = new QueryExpression();
-            c.EntityName = "contact"; 
-            c.ColumnSet = attribs;
-            c.Criteria = new FilterExpression(LogicalOperator.And);
-            // Despite the names, these two filters require the value to be present; both are ANDed
-            // into the main criteria.
-            var hasNoGuidCondition = new FilterExpression(LogicalOperator.And);
+            var query = new QueryExpression();
+            query.EntityName = "contact"; 
+            query.ColumnSet = attribs;
+            query.Criteria = new FilterExpression(LogicalOperator.And);
+            // These two filters require the value to be present; both are ANDed into the main
+            // criteria.
+            var hasGuidCondition = new FilterExpression(LogicalOperator.And);
 
-            hasNoGuidCondition.Conditions.Add(new ConditionExpression("contactid", ConditionOperator.NotNull));
-            var hasNoEmailCondition = new FilterExpression(LogicalOperator.And);
-            hasNoEmailCondition.Conditions.Add(new ConditionExpression("emailaddress1", ConditionOperator.NotNull));
-            c.Criteria.Filters.AddRange(hasNoGuidCondition, hasNoEmailCondition);
+            hasGuidCondition.Conditions.Add(new ConditionExpression("contactid", ConditionOperator.NotNull));
+            var hasEmailCondition = new FilterExpression(LogicalOperator.And);
+            hasEmailCondition.Conditions.Add(new ConditionExpression("emailaddress1", ConditionOperator.NotNull));
+            query.Criteria.Filters.AddRange(hasGuidCondition, hasEmailCondition);
 
-            return RetrieveMultiple(c, uri, clientCredentials);
+            return RetrieveMultiple(query, uri, clientCredentials);
         }
         /// <summary>
         /// Fetches accounts joined to contacts on accountid, so only accounts with at least one
@@ -75,14 +75,14 @@ namespace CrmIntegration
             };
 
             var attribs = new ColumnSet(attributes);
-            var c = new QueryExpression();
+            var query = new QueryExpression();
             
-            c.EntityName = "account";
-            c.ColumnSet = attribs;
-            c.Criteria = new FilterExpression(LogicalOperator.And);
-            var hasNoGuidCondition = new FilterExpression(LogicalOperator.And);
+            query.EntityName = "account";
+            query.ColumnSet = attribs;
+            query.Criteria = new FilterExpression(LogicalOperator.And);
+            var hasGuidCondition = new FilterExpression(LogicalOperator.And);
 
-            hasNoGuidCondition.Conditions.Add(new ConditionExpression("accountid", ConditionOperator.NotNull)); 
+            hasGuidCondition.Conditions.Add(new ConditionExpression("accountid", ConditionOperator.NotNull)); 
             // An inner join to contact can return an account once per matching contact; callers
             // keying by accountid end up with one entry per account.
             var hasContactsWithStatusActive = new LinkEntity();
@@ -99,11 +99,11 @@ namespace CrmIntegration
             hasContactsWithStatusActive.LinkCriteria.FilterOperator = LogicalOperator.And;
             hasContactsWithStatusActive.LinkCriteria.Conditions.Add(hasActiveContacts);
 
-            c.LinkEntities.Add(hasContactsWithStatusActive);
+            query.LinkEntities.Add(hasContactsWithStatusActive);
 
-            c.Criteria.Filters.AddRange(hasNoGuidCondition);
+            query.Criteria.Filters.AddRange(hasGuidCondition);
 
-            return RetrieveMultiple(c, uri, clientCredentials);
+            return RetrieveMultiple(query, uri, clientCredentials);
         }
 
         /// <summary>

@@ -46,12 +46,12 @@ namespace CrmIntegration.NotificationSubscribers
             query.EntityName = "contact";
             query.ColumnSet = columns;
             query.Criteria = new FilterExpression(LogicalOperator.And);
-            var conditionExpression1 = new FilterExpression(LogicalOperator.And);
-            conditionExpression1.Conditions.Add(new ConditionExpression("contactid", ConditionOperator.NotNull));
-            var filterExpression1 = new FilterExpression(LogicalOperator.And);
-            filterExpression1.Conditions.Add(new ConditionExpression("emailaddress1", ConditionOperator.Equal, email));
+            var hasGuidCondition = new FilterExpression(LogicalOperator.And);
+            hasGuidCondition.Conditions.Add(new ConditionExpression("contactid", ConditionOperator.NotNull));
+            var emailCondition = new FilterExpression(LogicalOperator.And);
+            emailCondition.Conditions.Add(new ConditionExpression("emailaddress1", ConditionOperator.Equal, email));
             
-            query.Criteria.Filters.AddRange(new[] { conditionExpression1, filterExpression1 });
+            query.Criteria.Filters.AddRange(new[] { hasGuidCondition, emailCondition });
             var container = CrmConnector.RetrieveMultiple(query, new Uri(addIn.WebServiceUrl), addIn.ClientCredentials);
             return container?.Entities?.FirstOrDefault();
         }
@@ -63,12 +63,12 @@ namespace CrmIntegration.NotificationSubscribers
             query.EntityName = "contact";
             query.ColumnSet = columns;
             query.Criteria = new FilterExpression(LogicalOperator.And);
-            var conditionExpression1 = new FilterExpression(LogicalOperator.And);
-            conditionExpression1.Conditions.Add(new ConditionExpression("contactid", ConditionOperator.NotNull));
-            var filterExpression1 = new FilterExpression(LogicalOperator.And);
-            filterExpression1.Conditions.Add(new ConditionExpression("new_username", ConditionOperator.Equal, userName));
+            var hasGuidCondition = new FilterExpression(LogicalOperator.And);
+            hasGuidCondition.Conditions.Add(new ConditionExpression("contactid", ConditionOperator.NotNull));
+            var userNameCondition = new FilterExpression(LogicalOperator.And);
+            userNameCondition.Conditions.Add(new ConditionExpression("new_username", ConditionOperator.Equal, userName));
            
-            query.Criteria.Filters.AddRange(new[] { conditionExpression1, filterExpression1 });
+            query.Criteria.Filters.AddRange(new[] { hasGuidCondition, userNameCondition });
             var container = CrmConnector.RetrieveMultiple(query, new Uri(addIn.WebServiceUrl), addIn.ClientCredentials);
             return container?.Entities?.FirstOrDefault();
         }
@@ -93,7 +93,7 @@ namespace CrmIntegration.NotificationSubscribers
             return hasUpdates;
         }
 
-        protected object GetCustomFiledValue(Dynamicweb.Security.UserManagement.User user, string customFieldName)
+        protected object GetCustomFieldValue(Dynamicweb.Security.UserManagement.User user, string customFieldName)
         {
             object fieldValue = null;
 

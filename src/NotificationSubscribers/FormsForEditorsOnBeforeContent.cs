@@ -195,7 +195,7 @@ namespace CrmIntegration.NotificationSubscribers
             return null;
         }
 
-        private void FillUser(Dynamicweb.Security.UserManagement.User user, List<SubmitData> fieldValues, Guid accountId, Guid externaId)
+        private void FillUser(Dynamicweb.Security.UserManagement.User user, List<SubmitData> fieldValues, Guid accountId, Guid externalId)
         {
             var firstName = GetFieldValue("Name", fieldValues);
             var lastName = GetFieldValue("Surname", fieldValues);
@@ -206,7 +206,7 @@ namespace CrmIntegration.NotificationSubscribers
             user.Password = GetFieldValue("Desiredpassword", fieldValues);
             user.CustomerNumber = accountId.ToString();
             user.Company = GetFieldValue("Company", fieldValues);
-            user.ExternalID = externaId.ToString();
+            user.ExternalID = externalId.ToString();
             user.EmailAllowed = Converter.ToBoolean(GetFieldValue("CheckhereifDynamicwebmaysendyouemails", fieldValues));
             user.Active = true;
         }

@@ -53,10 +53,10 @@ namespace CrmIntegration.NotificationSubscribers
                         hasUpdates = Helpers.Helper.UpdateField(contact, "new_username", userSavedArgs.Subject.UserName) || hasUpdates;                       
                        
                         hasUpdates = UpdatePasswordField(contact, userSavedArgs.Subject) || hasUpdates;
-                        hasUpdates = UpdateGdprdwnewsletterconsent(Converter.ToBoolean(GetCustomFiledValue(userSavedArgs.Subject, "AccessUser_GDPRNewsletterConsent")), contact) || hasUpdates;
-                        hasUpdates = Helpers.Helper.UpdateField(contact, "new_dwsubjectdownload", Converter.ToString(GetCustomFiledValue(userSavedArgs.Subject, "AccessUser_dwsubjectdownload"))) || hasUpdates;
+                        hasUpdates = UpdateGdprdwnewsletterconsent(Converter.ToBoolean(GetCustomFieldValue(userSavedArgs.Subject, "AccessUser_GDPRNewsletterConsent")), contact) || hasUpdates;
+                        hasUpdates = Helpers.Helper.UpdateField(contact, "new_dwsubjectdownload", Converter.ToString(GetCustomFieldValue(userSavedArgs.Subject, "AccessUser_dwsubjectdownload"))) || hasUpdates;
 
-                        var downloadTimestampValue = GetCustomFiledValue(userSavedArgs.Subject, "AccessUser_downloadtimestamp");
+                        var downloadTimestampValue = GetCustomFieldValue(userSavedArgs.Subject, "AccessUser_downloadtimestamp");
                         hasUpdates = Helpers.Helper.UpdateField(contact, "new_downloadtimestamp", !(downloadTimestampValue is DBNull) && (downloadTimestampValue != null) ? Converter.ToDateTime(downloadTimestampValue) : (DateTime?)null) || hasUpdates;
 
                         if (!contact.Contains("new_unsubscribenewsletter") || !(bool)contact["new_unsubscribenewsletter"])
