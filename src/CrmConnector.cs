@@ -120,8 +120,7 @@ namespace CrmIntegration
             query.Criteria = filter;
 
             query.AddOrder("createdon", OrderType.Descending);
-            EntityCollection entityCollection = RetrieveMultiple(query, uri, clientCredentials);
-            return entityCollection;
+            return RetrieveMultiple(query, uri, clientCredentials);
         }
 
         /// <summary>

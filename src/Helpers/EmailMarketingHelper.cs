@@ -22,8 +22,7 @@ namespace CrmIntegration.Helpers
         /// </summary>
         public static string GetEmailDWKey(string emailID, string externalUserID)
         {
-            string externalKey = "EmailID_" + emailID + "_User_" + (!string.IsNullOrEmpty(externalUserID) ? externalUserID : "anonymous");
-            return externalKey;
+            return "EmailID_" + emailID + "_User_" + (!string.IsNullOrEmpty(externalUserID) ? externalUserID : "anonymous");
         }
 
         /// <summary>

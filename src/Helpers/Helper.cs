@@ -188,21 +188,21 @@ namespace CrmIntegration.Helpers
                 String sAccountID = null;                
                 foreach (Entity entity in accounts.Entities)
                 {
-                    sAccountID = (entity.GetAttributeValue("accountid"));
+                    sAccountID = entity.GetAttributeValue("accountid");
                     if (!String.IsNullOrEmpty(sAccountID) && !ret.ContainsKey(sAccountID))
                     {
                         AccountInfo info = new AccountInfo();
                         info.ID = sAccountID;
-                        info.Category = (entity.GetAttributeValue("accountcategorycode"));
-                        info.Country = (entity.GetAttributeValue("new_country"));
-                        info.PartnerType = (entity.GetAttributeValue("new_partnertype"));
-                        info.Nacecode = (entity.GetAttributeValue("nn_primarytradecodeno"));
-                        info.ErpSystem = (entity.GetAttributeValue("new_erpsystem"));
-                        info.Name = (entity.GetAttributeValue("name"));
-                        info.Number = (entity.GetAttributeValue("accountnumber"));
-                        info.Zip = (entity.GetAttributeValue("address1_postalcode"));
-                        info.City = (entity.GetAttributeValue("address1_city"));
-                        info.PrimaryLineOfBusiness = (entity.GetAttributeValue("new_primarylineofbusiness"));
+                        info.Category = entity.GetAttributeValue("accountcategorycode");
+                        info.Country = entity.GetAttributeValue("new_country");
+                        info.PartnerType = entity.GetAttributeValue("new_partnertype");
+                        info.Nacecode = entity.GetAttributeValue("nn_primarytradecodeno");
+                        info.ErpSystem = entity.GetAttributeValue("new_erpsystem");
+                        info.Name = entity.GetAttributeValue("name");
+                        info.Number = entity.GetAttributeValue("accountnumber");
+                        info.Zip = entity.GetAttributeValue("address1_postalcode");
+                        info.City = entity.GetAttributeValue("address1_city");
+                        info.PrimaryLineOfBusiness = entity.GetAttributeValue("new_primarylineofbusiness");
                         ret.Add(sAccountID, info);
                     }
                 }

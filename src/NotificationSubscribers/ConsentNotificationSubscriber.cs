@@ -76,7 +76,7 @@ namespace CrmIntegration.NotificationSubscribers
                                         hasUpdates = Helpers.Helper.UpdateField(contact, "new_dwsubjectdownload", Context.Current.Request[addIn.SubjectDownloadId]) || hasUpdates;
 
                                     if (!string.IsNullOrEmpty(addIn.DownloadTimestampId) && !string.IsNullOrEmpty(Context.Current?.Request?[addIn.DownloadTimestampId]) && Converter.ToDateTime(Context.Current.Request[addIn.DownloadTimestampId]) != DateTime.MinValue)
-                                        hasUpdates = Helpers.Helper.UpdateField(contact, "new_downloadtimestamp", (DateTime?)Converter.ToDateTime(Context.Current.Request[addIn.DownloadTimestampId])) || hasUpdates;
+                                        hasUpdates = Helpers.Helper.UpdateField(contact, "new_downloadtimestamp", Converter.ToDateTime(Context.Current.Request[addIn.DownloadTimestampId])) || hasUpdates;
 
                                     if (hasUpdates)
                                     {
