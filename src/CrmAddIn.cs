@@ -235,7 +235,7 @@ namespace CrmIntegration
                     {
                         // Account emails are keyed by the upper-case account GUID so the XML step
                         // can look up each contact's account.
-                        var accounts = CrmIntegration.Helpers.UserInfoHelper.GetAccountsHashTable(CrmConnector.GetAccounts(new Uri(WebServiceUrl), ClientCredentials));
+                        var accounts = UserInfoHelper.GetAccountsHashTable(CrmConnector.GetAccounts(new Uri(WebServiceUrl), ClientCredentials));
                         // "GRP_" is removed so that only the group id from the group editor value
                         // is passed into the XML.
                         string xml = XmlFormatter.GetImportXml(users, DestinationFolder.Replace("GRP_", ""), ContactColumnsList, accounts).OuterXml;
@@ -251,7 +251,7 @@ namespace CrmIntegration
                             {
                                 res = false;
                                 error = ex.Message;
-                                Dynamicweb.Core.Helpers.TextFileHelper.WriteTextFile(string.Format("{0}: Error occured: {1}{2}", DateTime.Now.ToString(), ex.Message, Environment.NewLine), logFileFullPath, true);
+                                TextFileHelper.WriteTextFile(string.Format("{0}: Error occured: {1}{2}", DateTime.Now.ToString(), ex.Message, Environment.NewLine), logFileFullPath, true);
                             }
 
                             // The job-finished notification is raised even when the job failed, so
@@ -333,7 +333,7 @@ namespace CrmIntegration
                     {
                         res = false;
                         error = ex.Message;
-                        Dynamicweb.Core.Helpers.TextFileHelper.WriteTextFile(string.Format("{0}: Error occured: {1}{2}", DateTime.Now.ToString(), ex.Message, Environment.NewLine), logFileFullPath, true);
+                        TextFileHelper.WriteTextFile(string.Format("{0}: Error occured: {1}{2}", DateTime.Now.ToString(), ex.Message, Environment.NewLine), logFileFullPath, true);
                     }
 
                     var msg = new Dynamicweb.DataIntegration.Integration.Notifications.Integration.JobFinishedIntegrationArgs(res, logFileFullPath, marketingJob);
@@ -402,19 +402,19 @@ namespace CrmIntegration
                     }
                     if (contactGuid != Guid.Empty)
                     {
-                        string emailDWKey = Helpers.EmailMarketingHelper.GetEmailDWKey(email.EmailID.ToString(), email.ExternalUserID);
+                        string emailDWKey = EmailMarketingHelper.GetEmailDWKey(email.EmailID.ToString(), email.ExternalUserID);
                         if (existingActivities.ContainsKey(emailDWKey))
                         {
                             Entity activity = existingActivities[emailDWKey];
-                            var activityInfo = Helpers.EmailMarketingHelper.GetActivityInfo(activity);
+                            var activityInfo = EmailMarketingHelper.GetActivityInfo(activity);
                             if (activityInfo != null)
                             {
                                 // Completed and canceled activities are left unchanged. Open ones,
                                 // and ones with no statecode (reported as -1), are refreshed.
                                 if (activityInfo.Item2 != (int)Enums.CrmActivityState.Completed && activityInfo.Item2 != (int)Enums.CrmActivityState.Canceled)
                                 {
-                                    string activitySubject = Helpers.EmailMarketingHelper.GetEmailActivitySubject(email.EmailSendCompleteDate);
-                                    string activityBody = Helpers.EmailMarketingHelper.GetEmailActivityBody(email);
+                                    string activitySubject = EmailMarketingHelper.GetEmailActivitySubject(email.EmailSendCompleteDate);
+                                    string activityBody = EmailMarketingHelper.GetEmailActivityBody(email);
                                     // The comparison ignores case, so a change that only alters
                                     // letter case does not trigger a CRM update.
                                     if (string.Compare(activitySubject, activityInfo.Item3, true) != 0 || string.Compare(activityBody, activityInfo.Item4, true) != 0)
@@ -431,15 +431,15 @@ namespace CrmIntegration
                             Guid? userOwnerId;
                             if (emailsOwnerInfo.TryGetValue(contactGuid, out userOwnerId))
                             {
-                                CrmConnector.AddActivity(contactGuid, Helpers.EmailMarketingHelper.GetEmailActivitySubject(email.EmailSendCompleteDate),
-                                    Helpers.EmailMarketingHelper.GetEmailActivityBody(email), emailDWKey, uri, credentials, userOwnerId);
+                                CrmConnector.AddActivity(contactGuid, EmailMarketingHelper.GetEmailActivitySubject(email.EmailSendCompleteDate),
+                                    EmailMarketingHelper.GetEmailActivityBody(email), emailDWKey, uri, credentials, userOwnerId);
                             }
                             else
                             {
                                 // The contact is not among the fetched contacts, so the activity
                                 // is created with no contact and no owner.
-                                CrmConnector.AddActivity(null, Helpers.EmailMarketingHelper.GetEmailActivitySubject(email.EmailSendCompleteDate),
-                                    Helpers.EmailMarketingHelper.GetEmailActivityBody(email), emailDWKey, uri, credentials, null);
+                                CrmConnector.AddActivity(null, EmailMarketingHelper.GetEmailActivitySubject(email.EmailSendCompleteDate),
+                                    EmailMarketingHelper.GetEmailActivityBody(email), emailDWKey, uri, credentials, null);
                             }
                         }
                     }

@@ -46,22 +46,22 @@ namespace CrmIntegration
                                 // Inverts the CRM opt-out flag: donotbulkemail "True" gives
                                 // "false" consent; a missing value also gives "false"; the raw
                                 // column is still written.
-                                importRow.AppendChild(CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUserNewsletterAllowed", !string.IsNullOrEmpty(user.GetAttributeValue("donotbulkemail")) ? (!bool.Parse(user.GetAttributeValue("donotbulkemail"))).ToString().ToLower() : "false"));
-                                importRow.AppendChild(CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, column, user.GetAttributeValue(column)));
+                                importRow.AppendChild(Helper.GetColumnTag(xDoc, "AccessUserNewsletterAllowed", !string.IsNullOrEmpty(user.GetAttributeValue("donotbulkemail")) ? (!bool.Parse(user.GetAttributeValue("donotbulkemail"))).ToString().ToLower() : "false"));
+                                importRow.AppendChild(Helper.GetColumnTag(xDoc, column, user.GetAttributeValue(column)));
                                 break;
                             case "ownerid":
                                 // Writes the owner's display name, or an explicit null tag when
                                 // the name is absent, before the raw owner id column.
-                                importRow.AppendChild(!string.IsNullOrEmpty(user.GetReferenceAttributeName(column)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUser_Owner", user.GetReferenceAttributeName(column)) : CrmIntegration.Helpers.Helper.GetIsNullColumnTag(xDoc, "AccessUser_Owner"));
-                                importRow.AppendChild(CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, column, user.GetAttributeValue(column)));
+                                importRow.AppendChild(!string.IsNullOrEmpty(user.GetReferenceAttributeName(column)) ? Helper.GetColumnTag(xDoc, "AccessUser_Owner", user.GetReferenceAttributeName(column)) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_Owner"));
+                                importRow.AppendChild(Helper.GetColumnTag(xDoc, column, user.GetAttributeValue(column)));
                                 break;
                             default:
-                                importRow.AppendChild(CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, column, user.GetAttributeValue(column)));
+                                importRow.AppendChild(Helper.GetColumnTag(xDoc, column, user.GetAttributeValue(column)));
                                 break;
                         }
                     }
 
-                    importRow.AppendChild(CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUserGroups", importGroupID));
+                    importRow.AppendChild(Helper.GetColumnTag(xDoc, "AccessUserGroups", importGroupID));
                     var fullName = user.GetAttributeValue("fullname");
                     if (string.IsNullOrEmpty(fullName))
                     {
@@ -69,11 +69,11 @@ namespace CrmIntegration
                         // one part, that part is used; with neither, null.
                         fullName = GetUserFullName(user.GetAttributeValue("firstname"), user.GetAttributeValue("lastname"));
                     }
-                    importRow.AppendChild(CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUserName", fullName));
+                    importRow.AppendChild(Helper.GetColumnTag(xDoc, "AccessUserName", fullName));
                     // Helper.ParseBool decides how the statecode text maps to a boolean; an
                     // unparsable value writes a null column.
                     bool? userActive = Helper.ParseBool(user.GetAttributeValue("statecode"));
-                    importRow.AppendChild(CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUserActive", userActive.HasValue ? userActive.ToString() : null));
+                    importRow.AppendChild(Helper.GetColumnTag(xDoc, "AccessUserActive", userActive.HasValue ? userActive.ToString() : null));
 
                     FillAccountFields(user, xDoc, importRow, accounts);
 
@@ -99,17 +99,17 @@ namespace CrmIntegration
             {
                 account = (AccountInfo)accounts[accountId];
             }
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Name)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUserCompany", account.Name) : Helper.GetIsNullColumnTag(xDoc, "AccessUserCompany"));
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Nacecode)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUser_NaceCode", account.Nacecode) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_NaceCode"));
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Zip)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUserZip", account.Zip) : Helper.GetIsNullColumnTag(xDoc, "AccessUserZip"));
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.City)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUserCity", account.City) : Helper.GetIsNullColumnTag(xDoc, "AccessUserCity"));
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Country)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUserCountry", account.Country) : Helper.GetIsNullColumnTag(xDoc, "AccessUserCountry"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Name)) ? Helper.GetColumnTag(xDoc, "AccessUserCompany", account.Name) : Helper.GetIsNullColumnTag(xDoc, "AccessUserCompany"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Nacecode)) ? Helper.GetColumnTag(xDoc, "AccessUser_NaceCode", account.Nacecode) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_NaceCode"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Zip)) ? Helper.GetColumnTag(xDoc, "AccessUserZip", account.Zip) : Helper.GetIsNullColumnTag(xDoc, "AccessUserZip"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.City)) ? Helper.GetColumnTag(xDoc, "AccessUserCity", account.City) : Helper.GetIsNullColumnTag(xDoc, "AccessUserCity"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Country)) ? Helper.GetColumnTag(xDoc, "AccessUserCountry", account.Country) : Helper.GetIsNullColumnTag(xDoc, "AccessUserCountry"));
 
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Category)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUser_ParentCategory", account.Category) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_ParentCategory"));
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.PartnerType)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUser_ParentPartnerType", account.PartnerType) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_ParentPartnerType"));
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.ErpSystem)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUser_ErpSystem", account.ErpSystem) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_ErpSystem"));
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.PrimaryLineOfBusiness)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUser_PrimaryLineOfBusiness", account.PrimaryLineOfBusiness) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_PrimaryLineOfBusiness"));
-            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Number)) ? CrmIntegration.Helpers.Helper.GetColumnTag(xDoc, "AccessUser_PartnerAccountNumber", account.Number) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_PartnerAccountNumber"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Category)) ? Helper.GetColumnTag(xDoc, "AccessUser_ParentCategory", account.Category) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_ParentCategory"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.PartnerType)) ? Helper.GetColumnTag(xDoc, "AccessUser_ParentPartnerType", account.PartnerType) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_ParentPartnerType"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.ErpSystem)) ? Helper.GetColumnTag(xDoc, "AccessUser_ErpSystem", account.ErpSystem) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_ErpSystem"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.PrimaryLineOfBusiness)) ? Helper.GetColumnTag(xDoc, "AccessUser_PrimaryLineOfBusiness", account.PrimaryLineOfBusiness) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_PrimaryLineOfBusiness"));
+            item.AppendChild((account != null && !string.IsNullOrEmpty(account.Number)) ? Helper.GetColumnTag(xDoc, "AccessUser_PartnerAccountNumber", account.Number) : Helper.GetIsNullColumnTag(xDoc, "AccessUser_PartnerAccountNumber"));
         }
 
         internal static string GetUserFullName(string firstName, string lastName)
